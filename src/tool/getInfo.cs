@@ -70,11 +70,11 @@ namespace tool
             var outputtargetpath = Directory.GetCurrentDirectory() + @"\" + simbol + @"_output.xml";
 
             // ファイルをコピー
+            Directory.CreateDirectory(Directory.GetCurrentDirectory() + @"\" + simbol);
             if (File.Exists(instpakcagepath))
             {
                 // File.Copy without overwrite throws if the target exists, so the old copy is
-                // deleted first. The simbol folder under the working directory must already exist
-                // or the copy throws.
+                // deleted first.
                 File.Delete(instpakcagetargetpath);
             }
 
@@ -163,6 +163,8 @@ namespace tool
                                 // The decrypted serial, with colons removed, is stored next to the
                                 // encrypted number so the report shows the readable form.
                                 serialNumber.SetAttributeValue("numberstr", serialNumberString);
+
+                                serialNumber.SetAttributeValue("expiredLicense", "有効期限内");
 
                                 int type, amount;
                                 // A missing or non-numeric type becomes 0, which the switches
@@ -326,8 +328,6 @@ namespace tool
                                 {
                                     serialNumber.SetAttributeValue("licenseCnt", amount);
                                 }
-
-                                serialNumber.SetAttributeValue("expiredLicense", "有効期限内");
                             }
                         }
                     }

@@ -54,7 +54,6 @@ namespace tool.Tests
         Dictionary<string, XElement> report(int serialFileType, params string[] serials)
         {
             var path = install("rules", "<package Id=\"P\" print=\"true\" SerialNumberType=\"" + serialFileType + "\" />", package("P", serials));
-            Directory.CreateDirectory("rules");
             getInfo.writeXml(path, "rules");
             return XDocument.Load("rules_output.xml").Descendants("serial_number").ToDictionary(a => (string)a.Attribute("numberstr"));
         }
@@ -73,8 +72,6 @@ namespace tool.Tests
             var licenses = package("P", serial("MAIN:0000000:0000"));
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Dorlania\StdbNeoMath").SetValue("LocalInstallDir", install("math", packages, licenses));
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Dorlania\StdbNeoScience").SetValue("NetInstallDir", install("science", packages, licenses));
-            Directory.CreateDirectory("math_local");
-            Directory.CreateDirectory("science_net");
 
             getInfo.Main(new string[0]);
 
@@ -177,6 +174,8 @@ namespace tool.Tests
             assertLicense(serials["BADC123499C1XXX"], "サイトライセンス", "0");
             assertLicense(serials["SHORT"], "パッケージ", "0");
             assertLicense(serials["OLDS1234011105X"], "サイトライセンス", "0");
+            Assert.Equal("期限切れ", (string)serials["OLDS1234011105X"].Attribute("expiredLicense"));
+            Assert.Equal("有効期限内", (string)serials["PKGA123499C001X"].Attribute("expiredLicense"));
         }
     }
 }
