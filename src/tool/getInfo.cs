@@ -26,6 +26,7 @@ namespace tool
                 {
                     writeXml((string)key.GetValue("NetInstallDir", ""), "math_net");
                 }
+                key.Close();
             }
 
             //スタンドビィサイエンス
@@ -40,6 +41,7 @@ namespace tool
                 {
                     writeXml((string)key.GetValue("NetInstallDir", ""), "science_net");
                 }
+                key.Close();
             }
         }
 
@@ -97,9 +99,12 @@ namespace tool
             }
 
 
-            // old_stdb_id.xml is not among the files checked at the top, so the source must exist
-            // here or the copy throws.
-            File.Copy(oldstdbidpath, oldstdbidtargetpath);
+            // old_stdb_id.xml is not among the files checked at the top, so it is copied only
+            // when the install has one.
+            if (File.Exists(oldstdbidpath))
+            {
+                File.Copy(oldstdbidpath, oldstdbidtargetpath);
+            }
             if (File.Exists(outputtargetpath))
             {
                 File.Delete(outputtargetpath);

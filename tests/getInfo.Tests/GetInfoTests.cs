@@ -70,17 +70,22 @@ namespace tool.Tests
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Dorlania", false);
             var packages = "<package Id=\"P\" print=\"true\" />";
             var licenses = package("P", serial("MAIN:0000000:0000"));
-            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Dorlania\StdbNeoMath").SetValue("LocalInstallDir", install("math", packages, licenses));
+            var math = install("math", packages, licenses);
+            // An install with no old ID file is still reported, and the next product still runs.
+            Directory.Delete(Path.Combine(math, "Data", "Old"), true);
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Dorlania\StdbNeoMath").SetValue("LocalInstallDir", math);
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Dorlania\StdbNeoScience").SetValue("NetInstallDir", install("science", packages, licenses));
 
             getInfo.Main(new string[0]);
 
             Assert.Equal(new[] { "installs", "math_local", "math_local_output.xml", "science_net", "science_net_output.xml" },
                 Directory.GetFileSystemEntries(work).Select(Path.GetFileName).OrderBy(a => a, StringComparer.Ordinal));
+            Assert.Equal(new[] { "inst_package.xml", "license.xml" },
+                Directory.GetFiles("math_local").Select(Path.GetFileName).OrderBy(a => a, StringComparer.Ordinal));
+            Assert.Equal(new[] { "inst_package.xml", "license.xml", "old_stdb_id.xml" },
+                Directory.GetFiles("science_net").Select(Path.GetFileName).OrderBy(a => a, StringComparer.Ordinal));
             foreach (var simbol in new[] { "math_local", "science_net" })
             {
-                Assert.Equal(new[] { "inst_package.xml", "license.xml", "old_stdb_id.xml" },
-                    Directory.GetFiles(simbol).Select(Path.GetFileName).OrderBy(a => a, StringComparer.Ordinal));
                 Assert.Equal(simbol, (string)XDocument.Load(simbol + "_output.xml").Root.Element("license").Attribute("inst"));
             }
         }
