@@ -46,41 +46,41 @@ namespace tool
         }
 
         /// <summary>
-        /// path is the installation folder and simbol names both the target subfolder and the
+        /// path is the installation folder and symbol names both the target subfolder and the
         /// output file prefix. Both inst_package.xml and license.xml must exist under Data, or
         /// nothing is copied or written.
         /// </summary>
-        public static void writeXml(string path, string simbol)
+        public static void writeXml(string path, string symbol)
         {
 
-            var instpakcagepath = path + @"\Data\inst_package.xml";
+            var instpackagepath = path + @"\Data\inst_package.xml";
             var licensepath = path + @"\Data\license.xml";
             var oldstdbidpath = path + @"\Data\Old\old_stdb_id.xml";
 
             // 編集するxmlファイルがなかったらreturn
-            if (!File.Exists(instpakcagepath) || !File.Exists(licensepath))
+            if (!File.Exists(instpackagepath) || !File.Exists(licensepath))
             {
                 return;
             }
            
-            XDocument originalInstallPackageDoc = XDocument.Load(instpakcagepath);
+            XDocument originalInstallPackageDoc = XDocument.Load(instpackagepath);
             XDocument licenseDoc = XDocument.Load(licensepath);
 
-            var instpakcagetargetpath = Directory.GetCurrentDirectory() + @"\" + simbol + @"\inst_package.xml";
-            var licensetargetpath = Directory.GetCurrentDirectory() + @"\" + simbol + @"\license.xml";
-            var oldstdbidtargetpath = Directory.GetCurrentDirectory() + @"\" + simbol + @"\old_stdb_id.xml";
-            var outputtargetpath = Directory.GetCurrentDirectory() + @"\" + simbol + @"_output.xml";
+            var instpackagetargetpath = Directory.GetCurrentDirectory() + @"\" + symbol + @"\inst_package.xml";
+            var licensetargetpath = Directory.GetCurrentDirectory() + @"\" + symbol + @"\license.xml";
+            var oldstdbidtargetpath = Directory.GetCurrentDirectory() + @"\" + symbol + @"\old_stdb_id.xml";
+            var outputtargetpath = Directory.GetCurrentDirectory() + @"\" + symbol + @"_output.xml";
 
             // ファイルをコピー
-            Directory.CreateDirectory(Directory.GetCurrentDirectory() + @"\" + simbol);
-            if (File.Exists(instpakcagepath))
+            Directory.CreateDirectory(Directory.GetCurrentDirectory() + @"\" + symbol);
+            if (File.Exists(instpackagepath))
             {
                 // File.Copy without overwrite throws if the target exists, so the old copy is
                 // deleted first.
-                File.Delete(instpakcagetargetpath);
+                File.Delete(instpackagetargetpath);
             }
 
-            File.Copy(instpakcagepath, instpakcagetargetpath);
+            File.Copy(instpackagepath, instpackagetargetpath);
 
 
             if (File.Exists(licensepath))
@@ -122,7 +122,7 @@ namespace tool
 
 
             // ホントはいらないが. output.xmlにinfo.xmlからinstを取り出してライセンスxmlを作りたかったので、これは消さない。
-            licenseDoc.Root.SetAttributeValue("inst", simbol);
+            licenseDoc.Root.SetAttributeValue("inst", symbol);
 
             // 反映対象のライセンスXML内に、パッケージのエレメントを主軸にして回す。
             var packageElements = licenseDoc.Root.Element("packages").Elements("package");
@@ -146,7 +146,7 @@ namespace tool
                     {
 
                         // 反映に使うためにXMLの構成のタイプをしゅとくしておく
-                        int serialFileType = STDBInstallInfo.InstallInfoXml.GetSerialNumberType(packageId, instpakcagepath, oldstdbidpath);
+                        int serialFileType = STDBInstallInfo.InstallInfoXml.GetSerialNumberType(packageId, instpackagepath, oldstdbidpath);
                         
                         packageElement.SetAttributeValue("itemNo", (string)originalInstallPackageElement.Attribute("ItemNo"));
                         packageElement.SetAttributeValue("name", (string)originalInstallPackageElement.Attribute("MasterName"));

@@ -84,9 +84,9 @@ namespace tool.Tests
                 Directory.GetFiles("math_local").Select(Path.GetFileName).OrderBy(a => a, StringComparer.Ordinal));
             Assert.Equal(new[] { "inst_package.xml", "license.xml", "old_stdb_id.xml" },
                 Directory.GetFiles("science_net").Select(Path.GetFileName).OrderBy(a => a, StringComparer.Ordinal));
-            foreach (var simbol in new[] { "math_local", "science_net" })
+            foreach (var symbol in new[] { "math_local", "science_net" })
             {
-                Assert.Equal(simbol, (string)XDocument.Load(simbol + "_output.xml").Root.Element("license").Attribute("inst"));
+                Assert.Equal(symbol, (string)XDocument.Load(symbol + "_output.xml").Root.Element("license").Attribute("inst"));
             }
         }
 
